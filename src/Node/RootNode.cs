@@ -1,0 +1,23 @@
+namespace Commander_Receiver.Node
+{
+    internal class RootNode : BaseNode
+    {
+        readonly nint m_hWnd;
+
+        public RootNode(nint hWnd)
+        {
+            m_hWnd = hWnd;
+            Refresh();
+        }
+
+        public override void Refresh()
+        {
+            var ctrl = System.Windows.Forms.Control.FromHandle(m_hWnd);
+            Object = ctrl;
+            // FromHandle returns null when no control of this process owns the handle; shown as
+            // "(null)".
+            Text = "Handle " + m_hWnd + " {" + (ctrl != null ? ctrl.ToString() : "(null)") + "}";
+            Name = "";
+        }
+    }
+}
