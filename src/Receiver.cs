@@ -365,7 +365,7 @@ namespace Commander_Receiver
                         if (value == enumValue.ToString())
                         {
                             property.SetValue(button.Value, enumValue, null);
-                            break;
+                            return true;
                         }
                     }
                 }
@@ -1032,9 +1032,9 @@ namespace Commander_Receiver
                                 {
                                     if (IsStringValue(Kxp_ValueBatchName, batchName))
                                     {
-                                        return CommandError.BatchExists;
+                                        return CommandError.BatchExistsAndOpened;
                                     }
-                                    return CommandError.BatchExistsAndOpened;
+                                    return CommandError.BatchExists;
                                 }
                                 SetStringValue(Kxp_ValueNextBatch, batchName);
                                 PerformClick(Kxp_ButtonNewBatch);

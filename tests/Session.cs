@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Commander_Controller;
@@ -30,11 +31,22 @@ namespace Tests
 
         public int Text(int wParam, string text) => Controller.SendText(Handle, wParam, text);
 
+        /// <summary>The lines that the host prints, each behind "host: ".</summary>
+        public static string HostLines(params string[] lines)
+        {
+            StringBuilder text = new StringBuilder();
+            foreach (string line in lines)
+            {
+                text.AppendLine("host: " + line);
+            }
+            return text.ToString();
+        }
+
         /// <summary>Sends the controller's full command, past the licence check: `03` with wParam 100.</summary>
         public int Command(string command) => Text(100, "03:HI1000:" + command);
 
         /// <summary>Runs the window messages and timers that are due until the condition holds, for 5 seconds at most.</summary>
-        public static bool Pump(Func<bool> condition)
+        public bool Pump(Func<bool> condition)
         {
             for (DateTime end = DateTime.Now.AddSeconds(5); !condition() && DateTime.Now < end; Thread.Sleep(10))
             {
