@@ -13,6 +13,13 @@ namespace Tests
     {
         private readonly Session<MainWindow> m_Session = new Session<MainWindow>(new MainWindow(), 0);
 
+        public MainWindowJobs()
+        {
+            // The test's own call registers the host, so that its commands pass the licence check.
+            Host.barButtonItemRegister.Visibility = BarItemVisibility.Never;
+            m_Session.ClearLines();
+        }
+
         private MainWindow Host => m_Session.Window;
         private Job CurrentJob => Host.m_jobsManager._currentJob;
         private string CurrentBatch => CurrentJob._currentBatch?.Name;
@@ -78,15 +85,6 @@ namespace Tests
             Assert.Equal(1, Text(33, "00:AutoHide"));
             Assert.Equal(1, Text(28, "01:Batch2"));
             Assert.Equal(1, Text(26, "00:Batch2"));
-        }
-
-        [Fact]
-        public void TheLicenceRefusesCommandsThatDoNotIgnoreIt()
-        {
-            Assert.Equal(10, Text(100, "03:HI0100:SC4"));
-            Assert.Equal(11, Text(100, "03:HI0010:SC4"));
-            Assert.Equal(12, Text(100, "03:HI0000:SC4"));
-            Assert.Equal("", m_Session.Lines);
         }
 
         [Fact]
@@ -259,6 +257,21 @@ namespace Tests
             Form receiver = (Form)Control.FromHandle(m_Session.Handle);
             Assert.Equal(1, Send("Close"));
             Assert.True(m_Session.Pump(() => receiver.IsDisposed));
+        }
+    }
+
+    public class LicenceTests
+    {
+        [Fact]
+        public void OnTheHostAsItStartsOnlyCommandsThatIgnoreTheLicenceRun()
+        {
+            using var session = new Session<MainWindow>(new MainWindow(), 0);
+            Assert.Equal(10, session.Command("HI0100:SC4"));
+            Assert.Equal(11, session.Command("HI0010:SC4"));
+            Assert.Equal(12, session.Command("HI0000:SC4"));
+            Assert.Equal("", session.Lines);
+            Assert.Equal(0, session.Command("HI1000:SC4"));
+            Assert.Equal(HostLines("barButtonItemScanOne clicked"), session.Lines);
         }
     }
 

@@ -42,8 +42,10 @@ namespace Tests
             return text.ToString();
         }
 
-        /// <summary>Sends the controller's full command, past the licence check: `03` with wParam 100.</summary>
-        public int Command(string command) => Text(100, "03:HI1000:" + command);
+        /// <summary>Sends the controller's full command: `03` with wParam 100.</summary>
+        public int Command(string command) => Text(100, "03:" + command);
+
+        public void ClearLines() => m_Lines.GetStringBuilder().Clear();
 
         /// <summary>Runs the window messages and timers that are due until the condition holds, for 5 seconds at most.</summary>
         public bool Pump(Func<bool> condition)
