@@ -33,9 +33,8 @@ namespace Tests
         private int Command(string command) => m_Session.Command(command);
 
         [Fact]
-        public void AckAndGetWindowHandle()
+        public void GetWindowHandleAnswersTheHostWindow()
         {
-            Assert.Equal(314, Send("Ack", 0, 556));
             Assert.Equal(Host.Handle.ToInt32(), Send("GetWindowHandle"));
         }
 

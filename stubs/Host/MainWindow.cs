@@ -41,7 +41,7 @@ namespace Host
         public JobsManager m_jobsManager;
         public BatchesListManager m_batchesListManager;
 
-        public static readonly string[] ScanProfiles = { "Color", "Gray" };
+        private static readonly string[] ScanProfiles = { "Color", "Gray" };
 
         public MainWindow()
         {
