@@ -275,6 +275,10 @@ namespace Commander_Receiver
                     {
                         return false;
                     }
+                    if (node.Object == null)
+                    {
+                        break;
+                    }
                 }
             }
             return true;

@@ -100,6 +100,9 @@ namespace Tests
             Assert.Equal(15, Command("OJPayroll"));
             Assert.Equal(0, Command("OJOrders"));
             Assert.Equal("Orders", CurrentJob.Name);
+            Host.m_jobsManager._currentJob = null;
+            Assert.Equal(0, Command("OJInvoices"));
+            Assert.Equal("Invoices", CurrentJob.Name);
         }
 
         [Fact]

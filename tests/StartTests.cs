@@ -14,6 +14,12 @@ namespace Tests
             using var session = new Session<MainWindow>(new MainWindow(), 0);
             Assert.NotEqual(IntPtr.Zero, session.Handle);
             Assert.IsType<Receiver>(Control.FromHandle(session.Handle));
+
+            MainWindow noJob = new MainWindow();
+            noJob.m_jobsManager._currentJob = null;
+            using var noJobSession = new Session<MainWindow>(noJob, 0);
+            Assert.NotEqual(session.Handle, noJobSession.Handle);
+            Assert.IsType<Receiver>(Control.FromHandle(noJobSession.Handle));
         }
 
         [Fact]
