@@ -56,7 +56,7 @@ namespace Commander_Receiver
                 m_Value = value;
                 // Any non-null value marks the state as set, including false; assigning null
                 // clears it again.
-                ValueSet = !(null == value);
+                ValueSet = null != value;
             }
         }
 
@@ -78,11 +78,11 @@ namespace Commander_Receiver
         /// Constructor which specifies the action to be performed when the button is clicked.
         /// </summary>
         /// <param name="objectName">The name of the object for the button.</param>
-        /// <param name="clickFunctioName">The name of the action to be performed when the button is clicked.</param>
-        internal KxpRemoteButton(string objectName, string clickFunctioName)
+        /// <param name="clickFunctionName">The name of the action to be performed when the button is clicked.</param>
+        internal KxpRemoteButton(string objectName, string clickFunctionName)
         {
             ObjectName         = objectName;
-            ClickFunctionName  = clickFunctioName;
+            ClickFunctionName  = clickFunctionName;
             EnableFunctionName = "Enabled";
         }
 
@@ -90,12 +90,12 @@ namespace Commander_Receiver
         /// Constructor which specifies both the click and enable action names for the button.
         /// </summary>
         /// <param name="objectName">The name of the object for the button.</param>
-        /// <param name="clickFunctioName">The name of the action to be performed when the button is clicked.</param>
+        /// <param name="clickFunctionName">The name of the action to be performed when the button is clicked.</param>
         /// <param name="enableFunctionName">The action performed to enable or disable the button.</param>
-        internal KxpRemoteButton(string objectName, string clickFunctioName, string enableFunctionName)
+        internal KxpRemoteButton(string objectName, string clickFunctionName, string enableFunctionName)
         {
             ObjectName         = objectName;
-            ClickFunctionName  = clickFunctioName;
+            ClickFunctionName  = clickFunctionName;
             EnableFunctionName = enableFunctionName;
         }
     }
