@@ -572,19 +572,19 @@ namespace Commander_Receiver
             }
         }
 
-        private int GetValue(int buttonIndex, int buttonIndexParam)
+        private int GetValue(int valueIndex, int requestedBatchState)
         {
             int result = -1;
             try
             {
-                if (2 == buttonIndex)
+                if (2 == valueIndex)
                 {
-                    result = BatchCount(buttonIndexParam);
+                    result = BatchCount(requestedBatchState);
                 }
                 else
                 {
                     int[] indexes = new int[] { Kxp_ValueImageCount, Kxp_ValueDocumentCount };
-                    result = Convert.ToInt32("0" + GetStringValue(indexes[buttonIndex]));
+                    result = Convert.ToInt32("0" + GetStringValue(indexes[valueIndex]));
                 }
             }
             catch (Exception)
