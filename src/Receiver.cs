@@ -62,7 +62,7 @@ namespace Commander_Receiver
         private const int Kxp_ValueBatchesFailed = 43;
         private const int Kxp_ValueImageCount = 44;
         private const int Kxp_ValueRibbonSelectedTab = 45;
-        private const int Kxp_VRSCorrectionsSettings = 46;
+        private const int Kxp_ButtonVRSCorrectionsSettings = 46;
         private const int Kxp_ValueVRSDespeckle = 47;
         private const int Kxp_ValueVRSThickness = 48;
 
@@ -1197,7 +1197,7 @@ namespace Commander_Receiver
                     {
                         if ("tabVrsCorrections" == GetPropertyValue(GetPropertyValue(Kxp_ValueRibbonSelectedTab), "Name").ToString())
                         {
-                            PerformClick(Kxp_VRSCorrectionsSettings);
+                            PerformClick(Kxp_ButtonVRSCorrectionsSettings);
                             if (-1 != despeckle && IsEnabled(Kxp_ValueVRSDespeckle))
                             {
                                 SetStringValue(Kxp_ValueVRSDespeckle, despeckle.ToString());
