@@ -2,9 +2,9 @@ namespace Commander_Receiver.Node
 {
     internal class RootNode : BaseNode
     {
-        readonly nint m_hWnd;
+        readonly System.IntPtr m_hWnd;
 
-        public RootNode(nint hWnd)
+        public RootNode(System.IntPtr hWnd)
         {
             m_hWnd = hWnd;
             Refresh();
